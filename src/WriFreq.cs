@@ -107,41 +107,50 @@ namespace SYNOVEX
         {
             flagTransmitting = true;
             state = STATE.HandShakeStep1;
-            WRIFREQ_RESULT result = HandShake();
-            
-            if (result == WRIFREQ_RESULT.SUCCESS)
+            try
             {
-                if (op == OPERATION_TYPE.READ)
+                WRIFREQ_RESULT result = HandShake();
+            
+                if (result == WRIFREQ_RESULT.SUCCESS)
                 {
-                    if (ReadCHData())
+                    if (op == OPERATION_TYPE.READ)
                     {
-                        sP.Close();
-                        return WRIFREQ_RESULT.SUCCESS;
+                        if (ReadCHData())
+                        {
+                            sP.Close();
+                            return WRIFREQ_RESULT.SUCCESS;
+                        }
+                        else
+                        {
+                            sP.Close();
+                            return WRIFREQ_RESULT.FAILURE;
+                        }
                     }
                     else
                     {
-                        sP.Close();
-                        return WRIFREQ_RESULT.FAILURE;
+                        if (WriteCHData())
+                        {
+                            sP.Close();
+                            return WRIFREQ_RESULT.SUCCESS;
+                        }
+                        else
+                        {
+                            sP.Close();
+                            return WRIFREQ_RESULT.FAILURE;
+                        }
                     }
                 }
                 else
                 {
-                    if (WriteCHData())
-                    {
-                        sP.Close();
-                        return WRIFREQ_RESULT.SUCCESS;
-                    }
-                    else
-                    {
-                        sP.Close();
-                        return WRIFREQ_RESULT.FAILURE;
-                    }
+                    sP.Close();
+                    return result;
                 }
             }
-            else
+            catch
             {
+                timer.Stop();
                 sP.Close();
-                return result;
+                throw;
             }
         }
 
@@ -526,12 +535,12 @@ namespace SYNOVEX
                     // The read gives up once timesOfRetry reaches 5.
                     if (timesOfRetry < 5)
                     {
-                        timesOfRetry++;
                         timeForRetry = 5;
                         flagRetry = false;
                     }
                     else
                     {
+                        timer.Stop();
                         flagTransmitting = false;
                         return false;
                     }
@@ -715,6 +724,7 @@ namespace SYNOVEX
                     }
                     else
                     {
+                        timer.Stop();
                         flagTransmitting = false;
                         return false;
                     }
