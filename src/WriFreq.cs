@@ -511,7 +511,7 @@ namespace SYNOVEX
                                     else
                                     {
                                         BufForAppData.IndexModel = Properties.Settings.Default.indexModel;
-                                        bufForData[0] = (byte)0x45;
+                                        bufForData[0] = 0x45;
                                         sP.Write(bufForData, 0, 1);
                                         flagTransmitting = false;
                                         return true;
@@ -595,7 +595,7 @@ namespace SYNOVEX
                                 cmdWrite[19] = 0;
                                 if (BufForAppData.SaveMode > 0)
                                 {
-                                    cmdWrite[19] |= (byte)(0x01);
+                                    cmdWrite[19] |= 0x01;
                                     byte[] tmpSaveMode = new byte[] { 0x00, 0x01, 0x03 };
                                     // SaveMode 1, 2 and 3 become patterns 0, 1 and 3 in bits 7-6,
                                     // the inverse of the read mapping. A SaveMode above 3 throws
@@ -677,7 +677,7 @@ namespace SYNOVEX
                                             }
                                             else
                                             {
-                                                bufForData[0] = (byte)0x45;
+                                                bufForData[0] = 0x45;
                                                 sP.Write(bufForData, 0, 1);
                                                 flagTransmitting = false;
                                                 return true;
@@ -699,7 +699,7 @@ namespace SYNOVEX
                                     }
                                     else
                                     {
-                                        bufForData[0] = (byte)0x45;
+                                        bufForData[0] = 0x45;
                                         sP.Write(bufForData, 0, 1);
                                         flagTransmitting = false;
                                         return true;
