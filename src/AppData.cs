@@ -169,8 +169,7 @@ namespace SYNOVEX
             // type name in the stream throws SerializationException. A new serializable field type
             // must be added to the binder or every file containing it fails to load.
             bFormatter.Binder = new AppDataBinder();
-            AppData appDatas = (AppData)bFormatter.Deserialize(s);
-            return appDatas;
+            return (AppData)bFormatter.Deserialize(s);
         }
     }
 

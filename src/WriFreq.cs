@@ -741,10 +741,8 @@ namespace SYNOVEX
         {
             if (strRxFreqDat != null && strRxFreqDat != "")
             {
-                byte[] rxFreqDat = new byte[4];
-                byte[] txFreqDat = new byte[4];
-                rxFreqDat = CaculateFreq_StrToHex(strRxFreqDat);
-                txFreqDat = CaculateFreq_StrToHex(strTxFreqDat);
+                byte[] rxFreqDat = CaculateFreq_StrToHex(strRxFreqDat);
+                byte[] txFreqDat = CaculateFreq_StrToHex(strTxFreqDat);
                 for (int i = 0; i < 4; i++)
                 {
                     data[i + 0] = rxFreqDat[i];
@@ -764,12 +762,9 @@ namespace SYNOVEX
         /// </summary>
         void SetChannelCFG_StrToHex(CHInfoData chData, byte[] data)
         {
-            byte[] subauDecoder = new byte[2];
-            byte[] subauEncoder = new byte[2];
-            byte[] tmpCHcfg = new byte[2];
-            subauDecoder = CaculateSubaudio_StrToHex(chData.Cts_dcs_decoder);
-            subauEncoder = CaculateSubaudio_StrToHex(chData.Cts_dcs_encoder);
-            tmpCHcfg = CaculateChannelCFG_StrToHex(chData);
+            byte[] subauDecoder = CaculateSubaudio_StrToHex(chData.Cts_dcs_decoder);
+            byte[] subauEncoder = CaculateSubaudio_StrToHex(chData.Cts_dcs_encoder);
+            byte[] tmpCHcfg = CaculateChannelCFG_StrToHex(chData);
             data[8+0] = subauDecoder[0];
             data[8 + 1] = subauDecoder[1];
             data[8 + 2] = subauEncoder[0];
