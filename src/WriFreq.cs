@@ -238,7 +238,7 @@ namespace SYNOVEX
                                     timeForRetry = 5;
                                     timesOfRetry = 0;
                                     flagRetry = false;
-                                    sP.Write(funPwd, 0, 4);
+                                    sP.Write(funPwd, 0, funPwd.Length);
                                     state = STATE.HandShakeStep7;
                                 }
                             }
@@ -353,7 +353,7 @@ namespace SYNOVEX
                     switch (state)
                     {
                         case STATE.ReadStep1:                                           //每次读取16bytes
-                            sP.Write(cmdRead, 0, 4);
+                            sP.Write(cmdRead, 0, cmdRead.Length);
                             state = STATE.ReadStep2;
                             timer.Start();
                             break;
@@ -651,7 +651,7 @@ namespace SYNOVEX
                             }
                             cmdWrite[1] = (byte)(eepAddr >> 8);
                             cmdWrite[2] = (byte)eepAddr;
-                            sP.Write(cmdWrite, 0, 20);
+                            sP.Write(cmdWrite, 0, cmdWrite.Length);
                             state = STATE.WriteStep2;
                             timer.Start();
                             break;
@@ -693,7 +693,7 @@ namespace SYNOVEX
                                         // block, so bytes set for one address never carry into the
                                         // next. Each branch above fills only its own bytes over a
                                         // 0xff background.
-                                        for (int i = 0; i < 20; i++) 
+                                        for (int i = 0; i < cmdErase.Length; i++)
                                             cmdWrite[i] = cmdErase[i];
                                         timer.Start();
                                     }
