@@ -30,7 +30,7 @@ namespace SYNOVEX.Tests
         }
 
         /// <summary>
-        /// Three channels and the settings as the radio stores them: channel 1 with 67.0 and D023N,
+        /// Channels and settings as the radio stores them: channel 1 with 67.0 and D023N,
         /// channel 2 empty, channel 3 with 131.8 and D754I, channel 4 with both tones off.
         /// </summary>
         static byte[] Image()
